@@ -120,7 +120,8 @@ namespace SolleTo
               "documentation",
               "init",
               "sqlexec",
-              "sqlretrieve"
+              "sqlretrieve",
+              "hello"
           };
 
       if (argsLower.Length == 0)
@@ -166,7 +167,7 @@ namespace SolleTo
 
         try
         {
-          CLAP.Parser.Run<ApirVerbs>(args);
+          CLAP.Parser.Run<ApirVerbs, VerbHello>(args);
         }
         catch (Exception e)
         {

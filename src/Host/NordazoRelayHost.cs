@@ -1,6 +1,6 @@
 using SolleTo.Verbs;
-using Nordazo;
-using NordazoLib;
+using Apir;
+using ApirLib;
 using Newtonsoft.Json;
 using NLog;
 using System;
@@ -11,14 +11,14 @@ using System.Web.Http;
 
 namespace SolleTo.Host
 {
-    public class NordazoRelayHost
+    public class ApirRelayHost
     {
         private static Logger logger = LogManager.GetCurrentClassLogger();
         private RelayInfo relayInfo;
         private HttpServiceBusServer server;
-        private NordazoSettings settings = NordazoSettings.Read();
+        private ApirSettings settings = ApirSettings.Read();
 
-        public NordazoRelayHost()
+        public ApirRelayHost()
         {
         }
 
@@ -179,7 +179,7 @@ namespace SolleTo.Host
                     PrincipalProvider = new SwaPrincipalProvider(settings.ConnectionString, settings.UserValidator, settings.DomainValidate, settings.MachineValidate)
                 });
 
-                config.MessageHandlers.Add(new NordazoLib.CorsDelegatingHandler());
+                config.MessageHandlers.Add(new ApirLib.CorsDelegatingHandler());
 
                 if (settings.SwaggerUI)
                     SwaggerConfig.Register(config);
