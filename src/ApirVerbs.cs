@@ -509,7 +509,7 @@ namespace SolleTo
 
         if (!Directory.Exists(ionicDir + GetIonicSubDir(genType, resourceName, pageType)))
         {
-          Directory.CreateDirectory(ionicDir + GetIonicSubDir(genType, resourceName, pageType));
+          Directory.CreateDirectory((ionicDir + GetIonicSubDir(genType, resourceName, pageType)).Replace('\\', Path.DirectorySeparatorChar));
         }
 
         // Existing files are overwritten whatever the alter flag says.

@@ -57,7 +57,7 @@ namespace Tests
       return rows;
     }
 
-    public void Dispose()
+    public virtual void Dispose()
     {
       server.Kill();
     }

@@ -94,7 +94,7 @@ namespace ApirLib
           bool hasBody = proc.verb == "Post" || proc.verb == "Put";
           string names = string.Join(", ", proc.parameters.Select(p => "\"" + p.name + "\""));
           code.Append($"    /// <summary>Calls {proc.name}</summary>\n");
-          code.Append($"    public List<Dictionary<string, object>> {proc.verb}(string id = null{(hasBody ? ", [FromBody] Dictionary<string, object> body = null" : "")})\n    {{\n");
+          code.Append($"    public List<Dictionary<string, object>> {proc.verb}({(hasBody ? "[FromBody] Dictionary<string, object> body, " : "")}string id = null)\n    {{\n");
           code.Append($"      return ApirLib.CodeBuilder.CallProc(Request, @\"{connectionString.Replace("\"", "\"\"")}\", \"{proc.name}\", new string[] {{ {names} }}, id, {(hasBody ? "body" : "null")});\n    }}\n");
         }
         code.Append("  }\n\n");

@@ -223,7 +223,7 @@ namespace SolleTo.Host
 
                     if (outPath != null)
                     {
-                        Directory.CreateDirectory(outPath);
+                        Directory.CreateDirectory(outPath.Replace('\\', Path.DirectorySeparatorChar));
                         using (StreamWriter sw = new StreamWriter(outPath + "swaFile.cs"))
                         {
                             sw.Write(text);

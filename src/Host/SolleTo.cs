@@ -123,7 +123,7 @@ namespace SolleTo.Host
                 // "out\" gives "out\swaFile.cs".
                 if (settings.OutPath != null && settings.OutPath.Length > 0)
                 {
-                    System.IO.Directory.CreateDirectory(settings.OutPath);
+                    System.IO.Directory.CreateDirectory(settings.OutPath.Replace('\\', Path.DirectorySeparatorChar));
                     using (var sw = new StreamWriter(settings.OutPath + "swaFile.cs"))
                     {
                         sw.Write(code);
@@ -151,7 +151,10 @@ namespace SolleTo.Host
                 config.Services.Add(typeof(IExceptionLogger), new NLogExceptionLogger());
 
                 var userpass = settings.UserValidator;
-                if (userpass != null && userpass.Length > 0)
+                // A transport validator makes the listener refuse every request without
+                // credentials, so it is left out when some resources are free; the
+                // BasicAuthMessageHandler below checks the same logins.
+                if (userpass != null && userpass.Length > 0 && !(settings.FreeResources?.Length > 0))
                 {
                     config.UserNamePasswordValidator = new UserValidator(settings.ConnectionString, userpass);
                 }
