@@ -155,6 +155,7 @@ namespace SolleTo
         return;
       }
 
+      serviceBusAddress = serviceBusAddress.Replace('=', ':');
       string apirKey = settings.ApirKey;
 
       string authentication = ApiPost.Login();
