@@ -378,7 +378,7 @@ namespace SolleTo
     public static void IonicGen(string genType, string ionicPath, string resourceName, string pageType, bool alter)
     {
       // The api and login types need no resource name; every other type does.
-      if (resourceName == null && genType != "apis" && genType != "login")  // just generate api file
+      if (resourceName == null && genType != "api" && genType != "login")  // just generate api file
       {
         System.Console.WriteLine("Usage: apir ionicgen -resourceName:myResource -gentype:page -pagetype:add -ionicPath:c:\\myProjectDir");
         System.Console.WriteLine("             gentypes  = service / model / page / api / login/ crud");
@@ -428,7 +428,7 @@ namespace SolleTo
       string resourceSingular = resourceName;
       // Naive singular: only a trailing "s" is removed, e.g. "contacts" gives "contact" but
       // "address" gives "addres".
-      if (resourceName.EndsWith("s"))
+      if (resourceName != null && resourceName.EndsWith("s"))
       {
         resourceSingular = resourceName.Substring(0, resourceName.Length - 1);
       }
