@@ -42,7 +42,7 @@ namespace Tests
       var output = new System.Text.StringBuilder();
       var process = ApirProcess.Start("mono", "bin/apir.exe frobnicate", apir.Dir, output);
       Assert.True(received.Wait(60000));
-      process.WaitForExit(60000);
+      process.WaitForExit();
       listener.Stop();
 
       Assert.Contains("\"Message\":\"Unknown command: 'apir frobnicate'.", received.Result);
