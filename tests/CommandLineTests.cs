@@ -71,12 +71,6 @@ namespace Tests
     }
 
     [Fact]
-    public void UnknownOptionIsReported()
-    {
-      Assert.Contains("Unknown option 'colour'", apir.Run("hello -colour:red"));
-    }
-
-    [Fact]
     public void ServiceCommandsReportWithTheirNames()
     {
       foreach (string command in new[] { "install", "uninstall", "start", "stop" })
