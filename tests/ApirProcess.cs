@@ -13,7 +13,7 @@ namespace Tests
   /// </summary>
   public class ApirProcess
   {
-    static readonly string Root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../.."));
+    public static readonly string Root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../.."));
     public static readonly string Exe = Path.Combine(Root, "src/bin/Debug/net48/apir.exe");
 
     public readonly string Dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "apir-" + Guid.NewGuid().ToString("N"))).FullName;
@@ -66,14 +66,32 @@ namespace Tests
       return output.ToString();
     }
 
-    /// <summary>Waits until the output holds text, for at most a minute.</summary>
-    public static bool WaitFor(StringBuilder output, string text)
+    /// <summary>Waits until the output holds one of the texts, for at most a minute.</summary>
+    public static bool WaitFor(StringBuilder output, params string[] texts)
     {
       for (int i = 0; i < 600; i++, Thread.Sleep(100))
         lock (output)
-          if (output.ToString().Contains(text))
+          if (Array.Exists(texts, output.ToString().Contains))
             return true;
       return false;
+    }
+
+    /// <summary>
+    /// Starts apir run and waits for text. Mono's SelfHost now and then fails to open (a
+    /// NullReferenceException in its BeginAcceptChannel), so such a start is tried again.
+    /// </summary>
+    public Process StartService(StringBuilder output, string text)
+    {
+      for (int attempt = 1; ; attempt++)
+      {
+        output.Clear();
+        var process = Start("run", output);
+        WaitFor(output, text, "failed to start");
+        lock (output)
+          if (attempt == 3 || !output.ToString().Contains("Object reference not set"))
+            return process;
+        process.WaitForExit();
+      }
     }
 
     /// <summary>Presses Ctrl+C: sends SIGINT and waits for the end.</summary>

@@ -14,7 +14,7 @@ namespace Tests
       apir = sql.Apir();
       string templates = Path.Combine(apir.Dir, "c:/apir/templates");
       Directory.CreateDirectory(templates);
-      foreach (string file in Directory.GetFiles(Path.Combine(Path.GetDirectoryName(ApirProcess.Exe), "../../../../templates")))
+      foreach (string file in Directory.GetFiles(Path.Combine(ApirProcess.Root, "templates")))
         File.Copy(file, Path.Combine(templates, Path.GetFileName(file)));
       File.WriteAllText(Path.Combine(apir.Dir, "t.sql"), "CREATE TABLE Contacts (Id int IDENTITY(1,1) PRIMARY KEY, Name nvarchar(50));\n");
       apir.Run("sqlexec -file:t.sql");

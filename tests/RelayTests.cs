@@ -20,7 +20,7 @@ namespace Tests
     {
       this.sql = sql;
       var output = new StringBuilder();
-      string script = Path.Combine(Path.GetDirectoryName(ApirProcess.Exe), "../../../../stubs/relayhub.py");
+      string script = Path.Combine(ApirProcess.Root, "stubs/relayhub.py");
       hub = ApirProcess.Start("python3", $"\"{script}\" --port {hubPort} --user ann:pw --relay http://127.0.0.1:{relayPort}/ --latest 9.0",
         Path.GetTempPath(), output);
       ApirProcess.WaitFor(output, "listening");
@@ -67,7 +67,7 @@ namespace Tests
       apir.Run("register -email:ann@example.org");
       apir.Run("registerApi -name:myapi");
       var output = new StringBuilder();
-      var service = apir.Start("run", output);
+      var service = apir.StartService(output, "service is now running");
       Assert.True(ApirProcess.WaitFor(output, "service is now running"), output.ToString());
       string rows = new HttpClient().GetStringAsync($"http://127.0.0.1:{relayPort}/myapi/Relay1").Result;
       string all = ApirProcess.Interrupt(service, output);

@@ -19,7 +19,7 @@ namespace Tests
     public SqlServerFixture()
     {
       var output = new StringBuilder();
-      string script = Path.Combine(Path.GetDirectoryName(ApirProcess.Exe), "../../../../stubs/sqlserver.py");
+      string script = Path.Combine(ApirProcess.Root, "stubs/sqlserver.py");
       server = ApirProcess.Start("python3", $"\"{script}\" --port {Port}", Path.GetTempPath(), output);
       if (!ApirProcess.WaitFor(output, "listening"))
         throw new Exception("sqlserver.py did not start: " + output);

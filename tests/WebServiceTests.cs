@@ -30,7 +30,7 @@ namespace Tests
       apir.Run("sqlgen -table:Users -v:Get");
       File.WriteAllText(Path.Combine(apir.Dir, "accounts.txt"), "CORP\\dom:pw1\n");
       Environment.SetEnvironmentVariable("APIR_ACCOUNTS", Path.Combine(apir.Dir, "accounts.txt"));
-      service = apir.Start("run", Output);
+      service = apir.StartService(Output, "Listening on");
       Environment.SetEnvironmentVariable("APIR_ACCOUNTS", null);
       if (!ApirProcess.WaitFor(Output, "Listening on"))
         throw new Exception("apir run did not start: " + Output);
