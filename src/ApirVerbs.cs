@@ -165,11 +165,9 @@ namespace SolleTo
         return;
       }
 
-      // Parameters go unescaped in the query string; characters like '&' or '#' in the secret
-      // alter the request.
       Response res = ApiPost.Post("",
       "relayInfo/AddServiceBusNameSpace?serviceBusAddress=" + serviceBusAddress +
-      "&apirKey=" + apirKey + "&issuerSecret=" + issuerSecret + "&prefered=true", authentication);
+      "&apirKey=" + apirKey + "&issuerSecret=" + Uri.EscapeDataString(issuerSecret) + "&prefered=true", authentication);
 
       if (res.success)
       {
@@ -201,7 +199,7 @@ namespace SolleTo
         return;
       }
       
-      Response res = ApiPost.Post(dto,"relayInfo/RegisterEmail?email=" + email, authentication);
+      Response res = ApiPost.Post(dto,"relayInfo/RegisterEmail?email=" + Uri.EscapeDataString(email), authentication);
       if (res.success)
       {
         System.Console.WriteLine("Mail address successfully registered at relayhub.example");

@@ -53,7 +53,7 @@ class Hub(BaseHTTPRequestHandler):
                 return self.reply(False, error='Unknown service key')
             name, apir_key = services[query['serviceKey']]
             address, secret = namespaces.get(apir_key, (options.relay, ''))
-            return self.reply(True, {'serviceBusAddress': address, 'issuerSecret': secret, 'serviceName': name, 'serverMessage': ''})
+            return self.reply(True, {'serviceBusAddress': address, 'issuerSecret': secret, 'serviceName': name, 'serverMessage': None})
         if query.get('apirKey') not in keys.values():
             return self.reply(False, error='Unknown apirKey')
         if call == 'RegisterService':

@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Net.Http;
 using System.Text;
+using System.Text.RegularExpressions;
 
 using Xunit;
 
@@ -53,7 +54,10 @@ namespace Tests
       Assert.Matches("\"ServiceKey\": \"[0-9a-f-]{36}\"", apir.Json);
       Assert.Contains("\"RelayHost\": true", apir.Json);
       Assert.Contains("New ServiceBusNameSpace successfully registered",
-        apir.Run($"addServiceBusNameSpace -serviceBusAddress:http://127.0.0.1:{relayPort}/ -issuerSecret:s"));
+        apir.Run($"addServiceBusNameSpace -serviceBusAddress:http://127.0.0.1:{relayPort}/ -issuerSecret:a+b/c="));
+      string serviceKey = Regex.Match(apir.Json, "\"ServiceKey\": \"([^\"]+)").Groups[1].Value;
+      var relayInfo = new HttpClient().PostAsync($"http://127.0.0.1:{hubPort}/api/services/app/relayInfo/GetRelayInfo?serviceKey={serviceKey}", null).Result;
+      Assert.Contains("\"issuerSecret\": \"a+b/c=\"", relayInfo.Content.ReadAsStringAsync().Result);
       Assert.Contains("usage: apir registerApi", apir.Run("registerApi"));
     }
 

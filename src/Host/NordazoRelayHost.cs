@@ -117,9 +117,8 @@ namespace SolleTo.Host
                 info = GetVersionInfo(CurrentVersion);
                 logger.Debug("VersionInfo", info);
 
-                // A null ServerMessage would throw here, but the surrounding catch only logs it.
                 if (info != null)
-                    if (info.ServerMessage.Length > 0)
+                    if (info.ServerMessage != null && info.ServerMessage.Length > 0)
                         logger.Warn(info.ServerMessage);
             }
             catch (Exception e)
@@ -142,7 +141,7 @@ namespace SolleTo.Host
                 throw new Exception("Cannot Start");
             }
 
-            if (relayInfo.ServerMessage.Length > 0)
+            if (relayInfo.ServerMessage != null && relayInfo.ServerMessage.Length > 0)
                 logger.Warn(relayInfo.ServerMessage);
 
             String outPath = settings.OutPath;
@@ -241,6 +240,7 @@ namespace SolleTo.Host
                     if (!(myDll is Assembly))
                     {
                         logger.Fatal("Compile Error. See errorfile at:{0} and source at {1} ", outPath + @"swaError.txt", outPath + @"swaFile.cs");
+                        server.CloseAsync().Wait();
                         System.Console.ReadLine();
                         return false;
                     }
@@ -253,9 +253,10 @@ namespace SolleTo.Host
             }
             catch (Exception e)
             {
-                // Logs the innermost exception message and then rethrows it to the caller
-                // unchanged.
+                // Logs the innermost exception message, closes an endpoint already opened and
+                // then rethrows the exception to the caller unchanged.
                 logger.Fatal("Could not start server: {0}", e.GetBaseException().Message);
+                server?.CloseAsync().Wait();
                 throw;
             }
 

@@ -38,8 +38,9 @@ namespace SolleTo.Verbs
                         logger.Debug("API login response received");
 
                         Response postResponse = JsonConvert.DeserializeObject<Response>(responseString);
-                        // Comparing with true also treats a missing success flag as failure.
-                        if (postResponse.success != true)
+                        // An empty body deserializes to null; comparing with true also treats a
+                        // missing success flag as failure.
+                        if (postResponse == null || postResponse.success != true)
                         {
                             return  null;
                         }

@@ -81,19 +81,15 @@ namespace NLog.WebLog
       byte[] byteArray = Encoding.UTF8.GetBytes(postData);
       webRequest.ContentType = "application/json";
       webRequest.ContentLength = byteArray.Length;
-      Stream dataStream = webRequest.GetRequestStream();
-      dataStream.Write(byteArray, 0, byteArray.Length);
-      dataStream.Close();
+      using (Stream dataStream = webRequest.GetRequestStream())
+        dataStream.Write(byteArray, 0, byteArray.Length);
       // GetResponse throws WebException on a non-success status; the response body is read and
-      // discarded.
-      WebResponse response = webRequest.GetResponse();
-
-      dataStream = response.GetResponseStream();
-      StreamReader reader = new StreamReader(dataStream);
-      string responseFromServer = reader.ReadToEnd();
-      reader.Close();
-      dataStream.Close();
-      response.Close();
+      // discarded. The streams and the response are closed when a read or write fails too.
+      using (WebResponse response = webRequest.GetResponse())
+      using (StreamReader reader = new StreamReader(response.GetResponseStream()))
+      {
+        string responseFromServer = reader.ReadToEnd();
+      }
 
     }
   }
