@@ -88,7 +88,7 @@ namespace Tests
         var process = Start("run", output);
         WaitFor(output, text, "failed to start");
         lock (output)
-          if (attempt == 3 || !output.ToString().Contains("Object reference not set"))
+          if (attempt == 10 || !output.ToString().Contains("Object reference not set"))
             return process;
         process.WaitForExit();
       }
