@@ -167,7 +167,7 @@ namespace SolleTo
 
       Response res = ApiPost.Post("",
       "relayInfo/AddServiceBusNameSpace?serviceBusAddress=" + serviceBusAddress +
-      "&apirKey=" + apirKey + "&issuerSecret=" + Uri.EscapeDataString(issuerSecret) + "&prefered=true", authentication);
+      "&apirKey=" + apirKey + "&issuerSecret=" + Uri.EscapeDataString(issuerSecret ?? "") + "&prefered=true", authentication);
 
       if (res.success)
       {
