@@ -358,7 +358,7 @@ namespace SolleTo
     /// Maps a generation type to its folder under the project; page folders are
     /// "&lt;resource&gt;-&lt;pageType&gt;", e.g. "contacts-list".
     /// </summary>
-    static string GetIonicSubDir(string resourceType, string resurceName = "", string pageType = "")
+    static string GetIonicSubDir(string resourceType, string resourceName = "", string pageType = "")
     {
       switch (resourceType.ToLower())
       {
@@ -366,7 +366,7 @@ namespace SolleTo
         case "api": return "src\\providers\\";
         case "model": return "src\\models\\";
         case "login": return "src\\pages\\login\\";
-        case "page": return "src\\pages\\" + resurceName.ToLower() + "-" + pageType + "\\";
+        case "page": return "src\\pages\\" + resourceName.ToLower() + "-" + pageType + "\\";
       }
 
       return "";
