@@ -43,7 +43,6 @@ namespace SolleTo
       psi.UseShellExecute = true;
       Process p = Process.Start(psi);
       p.WaitForExit();
-      int x = p.ExitCode;
     }
 
     static string Unquoted(string value)
@@ -90,12 +89,7 @@ namespace SolleTo
 
       logger = LogManager.GetCurrentClassLogger();
 
-      // Despite the name the copy keeps the original case; only the first argument is lowered
-      // below.
-      string[] argsLower = new string[args.Length];
-      args.CopyTo(argsLower, 0);
-
-      var commands = new[]
+      var serviceCommands = new[]
           {
               "start",
               "stop",
@@ -124,17 +118,17 @@ namespace SolleTo
               "hello"
           };
 
-      if (argsLower.Length == 0)
+      if (args.Length == 0)
       {
         ShowUsage();
         return;
       }
 
-      string argsLower0 = argsLower[0].ToLower();
+      string command = args[0].ToLower();
 
       // Help falls through with no return, so the service-command path below still runs with
       // "help" as its command.
-      if (argsLower0 == "help" || argsLower0 == "--help" || argsLower0 == "-help")
+      if (command == "help" || command == "--help" || command == "-help")
       {
         ShowUsage();
         Console.WriteLine("");
@@ -142,13 +136,13 @@ namespace SolleTo
         Console.WriteLine("");
       }
 
-      if (argsLower0 == "version" || argsLower0 == "--version")
+      if (command == "version" || command == "--version")
       {
         System.Console.WriteLine("{0}, version: {1} ", Assembly.GetExecutingAssembly().GetName().Name, Assembly.GetExecutingAssembly().GetName().Version);
         return;
       }
 
-      if (argsLower0 == "init" || argsLower0 == "--init")
+      if (command == "init" || command == "--init")
       {
         InitSettings(settings);
         return;
@@ -156,7 +150,7 @@ namespace SolleTo
 
       // CLAP expects "-name=value", so "-name:value" is rewritten; every colon is replaced, which
       // is why URL and path verbs turn '=' back into ':'.
-      if (codeGen.Contains(argsLower0))
+      if (codeGen.Contains(command))
       {
         for (int i = 0; i < args.Length; i++)
         {
@@ -177,15 +171,15 @@ namespace SolleTo
       }
 
       // Argument passed by a build step; it exits quietly instead of being reported as unknown.
-      if (argsLower0 == "/mbsbuild:solleto")
+      if (command == "/mbsbuild:solleto")
       {
         return;
       }
 
 
-      if (!commands.Contains(argsLower0))
+      if (!serviceCommands.Contains(command))
       {
-        logger.Fatal("Unknown command: 'apir {0}'.  Try 'apir' for usage. ", argsLower0);
+        logger.Fatal("Unknown command: 'apir {0}'.  Try 'apir' for usage. ", command);
         return;
       }
 
@@ -194,9 +188,6 @@ namespace SolleTo
       // Sets |DataDirectory| so connection strings can point at the db folder next to the
       // executable.
       AppDomain.CurrentDomain.SetData("DataDirectory", directory + "\\db");
-
-
-      string dataDir = (string)AppDomain.CurrentDomain.GetData("DataDirectory");
 
 
       try
