@@ -206,9 +206,8 @@ namespace SolleTo
 
         // Ok, now update the apir.json with APIRKEY
 
-        string key = (string)res.result;
         // The returned API key is saved to apir.json; registerApi refuses to run until it is set.
-        settings.ApirKey = key;
+        settings.ApirKey = res.result;
 
         ApirLib.ApirSettings.Write(settings);
       }
@@ -255,8 +254,7 @@ namespace SolleTo
 
         // Ok, now update the apir.json with SERVICEKEY
 
-        string key = (string)res.result;
-        settings.ServiceKey = key;
+        settings.ServiceKey = res.result;
 
         // Registering an API switches the host to relay mode for the next service start.
         settings.RelayHost = true;

@@ -13,8 +13,6 @@ namespace SolleTo
     /// </summary>
     public static void Register(HttpConfiguration config)
     {
-      var thisAssembly = typeof(SwaggerConfig).Assembly;
-
       config
       .EnableSwagger(c =>
       {

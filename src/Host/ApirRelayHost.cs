@@ -144,7 +144,7 @@ namespace SolleTo.Host
             if (relayInfo.ServerMessage != null && relayInfo.ServerMessage.Length > 0)
                 logger.Warn(relayInfo.ServerMessage);
 
-            String outPath = settings.OutPath;
+            String outPath;
 
             // An empty or missing OutPath falls back to the temp folder. The path is joined to
             // file names by plain concatenation, so a configured OutPath needs a trailing
@@ -157,13 +157,9 @@ namespace SolleTo.Host
             try
             {
                 // Start a self hosted server
-                String issuerSecret = null;
-
-                issuerSecret = relayInfo.IssuerSecret;
-
                 HttpServiceBusConfiguration config = new HttpServiceBusConfiguration(relayInfo.ServiceBusAddress + relayInfo.ServiceName + "/");
                 config.IssuerName = "owner";
-                config.IssuerSecret = issuerSecret;
+                config.IssuerSecret = relayInfo.IssuerSecret;
 
                 config.Routes.MapHttpRoute(
                     name: "DefaultApi",
@@ -237,7 +233,7 @@ namespace SolleTo.Host
 
                     // On a compile error the method waits for console input before returning
                     // false, which blocks when no console user is present.
-                    if (!(myDll is Assembly))
+                    if (myDll == null)
                     {
                         logger.Fatal("Compile Error. See errorfile at:{0} and source at {1} ", outPath + @"swaError.txt", outPath + @"swaFile.cs");
                         server.CloseAsync().Wait();

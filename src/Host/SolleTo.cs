@@ -84,11 +84,9 @@ namespace SolleTo.Host
 
                 // Any one of the user, domain or machine validators turns on the secured code path
                 // passed to the code builder.
-                bool useSwa = (settings.UserValidator?.Length > 0
+                bool useSwa = settings.UserValidator?.Length > 0
                         || settings.DomainValidate?.Length > 0
-                        || settings.MachineValidate?.Length > 0)
-                    ? true
-                    : false;
+                        || settings.MachineValidate?.Length > 0;
 
                 // Without a connection string there is nothing to read procedures from, so startup
                 // stops here and Stop has no server to close.

@@ -88,7 +88,7 @@ namespace NLog.WebLog
       using (WebResponse response = webRequest.GetResponse())
       using (StreamReader reader = new StreamReader(response.GetResponseStream()))
       {
-        string responseFromServer = reader.ReadToEnd();
+        reader.ReadToEnd();
       }
 
     }
